@@ -1,0 +1,7 @@
+namespace DWGExporter
+{
+    public interface IProgressReporter
+    {
+        void UpdateProgress(string statusMessage, double? current, double? total, string detailMessage = null);
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for the Navisworks host API (not the real product): a loaded model file and the root of
+// its item tree.
+namespace Autodesk.Navisworks.Api
+{
+    public class Model
+    {
+        public Model(string fileName, ModelItem rootItem)
+        {
+            FileName = fileName;
+            RootItem = rootItem;
+            rootItem.OwningModel = this;
+        }
+
+        public string FileName { get; }
+
+        public ModelItem RootItem { get; }
+
+        public Transform3D Transform { get; set; } = Transform3D.Identity;
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for the Navisworks host API (not the real product): a point in 3D.
+namespace Autodesk.Navisworks.Api
+{
+    public class Point3D
+    {
+        public Point3D(double x, double y, double z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public double X { get; }
+
+        public double Y { get; }
+
+        public double Z { get; }
+    }
+}
