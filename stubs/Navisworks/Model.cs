@@ -7,13 +7,10 @@ namespace Autodesk.Navisworks.Api
         public Model(string fileName, ModelItem rootItem)
         {
             FileName = fileName;
-            RootItem = rootItem;
             rootItem.OwningModel = this;
         }
 
         public string FileName { get; }
-
-        public ModelItem RootItem { get; }
 
         public Transform3D Transform { get; set; } = Transform3D.Identity;
     }
