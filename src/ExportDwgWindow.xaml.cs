@@ -452,12 +452,16 @@ namespace DWGExporter
             }
             finally
             {
-                // This cleanup runs even when a pass returns early as superseded. A close that was
-                // put off while busy can then finish, and the progress area is reset unless an
-                // export is running.
-                _isSelectionProcessing = false;
+                // This cleanup runs even when a pass returns early as superseded. Only the pass that
+                // is still current clears the busy flag, so a newer pass stays busy. A close that
+                // was put off while busy can then finish, and the progress area is reset unless a
+                // newer pass or an export is running.
+                if (changeVersion == _selectionChangeVersion)
+                {
+                    _isSelectionProcessing = false;
+                }
                 progressDialog?.Close();
-                if (!_isExportProcessing)
+                if (!IsBusy)
                 {
                     SetEmbeddedProgress("Ready to export.", _selected.Count > 0 ? "Review the selection and choose Export when you are ready." : "Choose items in Navisworks to begin.", 0, 100);
                 }

@@ -110,6 +110,18 @@ namespace DWGExporter
             // existing file is deleted below and rewritten from scratch.
             var appendToExistingFile = _settings.AppendToExistingIfcIfSamePath && System.IO.File.Exists(ifcPath);
             logger.Info($"AppendToExisting={appendToExistingFile}");
+            // An appended file keeps the export origin that its creation recorded as the location
+            // of its context's world coordinate system, so new parts move by the same origin as the
+            // parts already there. A file without one counts as origin zero.
+            if (appendToExistingFile && !_settings.PreserveModelCoordinates)
+            {
+                XbimInitializer.EnsureInitialized();
+                using var existingModel = IfcStore.Open(ifcPath, accessMode: Xbim.IO.XbimDBAccess.Read);
+                var existingProject = existingModel.Instances.OfType<IfcProject>().FirstOrDefault();
+                var existingUnitToMillimeters = existingProject == null ? 1.0 : ResolveProjectLengthUnitToMillimeters(existingProject, logger);
+                var existingOrigin = (existingModel.Instances.OfType<IfcGeometricRepresentationContext>().FirstOrDefault()?.WorldCoordinateSystem as Xbim.Ifc4.GeometryResource.IfcAxis2Placement3D)?.Location;
+                _exportOriginMm = existingOrigin?.Coordinates.Select(coordinate => (double)coordinate * existingUnitToMillimeters).ToArray() ?? new double[3];
+            }
             progress?.UpdateProgress("Validating selection...", 0, 100, $"Preparing {selections.Count:n0} selected item(s).");
 
             var payloads = new List<IfcProductPayload>();
@@ -213,6 +225,14 @@ namespace DWGExporter
                 // The first geometric context in the model is used, the one Initialize creates for
                 // a new project. If none exists, the representation is written without a context.
                 var geometricContext = model.Instances.OfType<IfcGeometricRepresentationContext>().FirstOrDefault();
+                // Without preserved coordinates, a new file records the export origin as the
+                // location of the context's world coordinate system, in project units, so the
+                // parts keep their place and a later append moves its parts by the same origin.
+                if (!appendToExistingFile && _exportOriginMm.Length == 3 && geometricContext?.WorldCoordinateSystem is Xbim.Ifc4.GeometryResource.IfcAxis2Placement3D worldCoordinateSystem)
+                {
+                    worldCoordinateSystem.Location.Coordinates.Clear();
+                    worldCoordinateSystem.Location.Coordinates.AddRange(_exportOriginMm.Select(value => (IfcLengthMeasure)(value / projectUnitToMillimeters)));
+                }
                 // Case-insensitive cache of parent containers keyed by parent key. The empty key
                 // maps to the project itself.
                 var containers = new Dictionary<string, IfcObjectDefinition>(StringComparer.OrdinalIgnoreCase)
@@ -997,9 +1017,10 @@ namespace DWGExporter
                 var x = worldVertex[0] * _linearUnits.DocumentUnitToMillimeters;
                 var y = worldVertex[1] * _linearUnits.DocumentUnitToMillimeters;
                 var z = worldVertex[2] * _linearUnits.DocumentUnitToMillimeters;
-                // The first vertex exported in the whole run becomes the shared origin and is
-                // subtracted from every later vertex. This keeps all items in the same relative
-                // positions. The origin is not reset between exports on the same service instance.
+                // The first vertex exported in the whole run becomes the shared origin, unless an
+                // appended file's recorded origin was read first, and is subtracted from every
+                // later vertex. This keeps all items in the same relative positions. The origin is
+                // not reset between exports on the same service instance.
                 if (!_settings.PreserveModelCoordinates)
                 {
                     if (_exportOriginMm.Length == 0)
@@ -2378,9 +2399,10 @@ namespace DWGExporter
         {
             using var md5 = MD5.Create();
             // The same text always gives the same id, so re-exporting the same selection
-            // reproduces the same ids. MD5 always yields 16 bytes, which exactly fills a Guid.
+            // reproduces the same ids. MD5 always yields 16 bytes, which exactly fills a Guid,
+            // written in the 22-character compressed form that IFC GlobalIds take.
             var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(value ?? string.Empty));
-            return new Guid(bytes).ToString("N");
+            return Xbim.IO.Step21.StepGuidHelper.ConvertToBase64(new Guid(bytes));
         }
 
         /// <summary>

@@ -100,6 +100,33 @@ namespace DWGExporter.Tests
             Assert.Single(model.Instances.OfType<IfcProject>());
             var globalIds = model.Instances.OfType<IIfcRoot>().Select(root => root.GlobalId.ToString()).ToList();
             Assert.Equal(globalIds.Count, globalIds.Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            Assert.All(globalIds, globalId => Assert.Matches("^[0-3][0-9A-Za-z_$]{21}$", globalId));
+        }
+
+        [Fact]
+        public void AppendWithoutPreservedCoordinatesPlacesNewPartsByTheOriginRecordedInTheFile()
+        {
+            using var plant = new StandInModel(Units.Meters, Units.Meters);
+            var path = Path.Combine(plant.OutputFolder, "plant.ifc");
+            var settings = new IfcExporterSettings
+            {
+                AppendToExistingIfcIfSamePath = true,
+                PreserveModelCoordinates = false
+            };
+
+            new IfcExportService(settings).Export(new[] { plant.CreateSelection(plant.PipeA) }, path, null);
+            new IfcExportService(settings).Export(new[] { plant.CreateSelection(plant.PipeB) }, path, null);
+
+            using var model = IfcStore.Open(path);
+            var origin = model.Instances.OfType<IfcGeometricRepresentationContext>().First().WorldCoordinateSystem.Location.Coordinates
+                .Select(coordinate => (double)coordinate)
+                .ToArray();
+            foreach (var part in new[] { plant.PipeA, plant.PipeB })
+            {
+                var proxy = model.Instances.OfType<IfcBuildingElementProxy>().Single(candidate => candidate.Name.ToString() == part.DisplayName);
+                var localCorners = plant.WorldCorners(part).Select(corner => corner.Zip(origin, (world, shift) => world - shift).ToArray()).ToList();
+                AssertCorners(localCorners, FaceSets(proxy).Single(), 1.0);
+            }
         }
 
         [Fact]
