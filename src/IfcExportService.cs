@@ -119,7 +119,7 @@ namespace DWGExporter
                 using var existingModel = IfcStore.Open(ifcPath, accessMode: Xbim.IO.XbimDBAccess.Read);
                 var existingProject = existingModel.Instances.OfType<IfcProject>().FirstOrDefault();
                 var existingUnitToMillimeters = existingProject == null ? 1.0 : ResolveProjectLengthUnitToMillimeters(existingProject, logger);
-                var existingOrigin = (existingModel.Instances.OfType<IfcGeometricRepresentationContext>().FirstOrDefault()?.WorldCoordinateSystem as Xbim.Ifc4.GeometryResource.IfcAxis2Placement3D)?.Location;
+                var existingOrigin = existingModel.Instances.OfType<IfcGeometricRepresentationContext>().FirstOrDefault()?.WorldCoordinateSystem?.Location;
                 _exportOriginMm = existingOrigin?.Coordinates.Select(coordinate => (double)coordinate * existingUnitToMillimeters).ToArray() ?? new double[3];
             }
             progress?.UpdateProgress("Validating selection...", 0, 100, $"Preparing {selections.Count:n0} selected item(s).");
@@ -228,10 +228,11 @@ namespace DWGExporter
                 // Without preserved coordinates, a new file records the export origin as the
                 // location of the context's world coordinate system, in project units, so the
                 // parts keep their place and a later append moves its parts by the same origin.
-                if (!appendToExistingFile && _exportOriginMm.Length == 3 && geometricContext?.WorldCoordinateSystem is Xbim.Ifc4.GeometryResource.IfcAxis2Placement3D worldCoordinateSystem)
+                var worldOrigin = geometricContext?.WorldCoordinateSystem?.Location;
+                if (!appendToExistingFile && _exportOriginMm.Length == 3 && worldOrigin != null)
                 {
-                    worldCoordinateSystem.Location.Coordinates.Clear();
-                    worldCoordinateSystem.Location.Coordinates.AddRange(_exportOriginMm.Select(value => (IfcLengthMeasure)(value / projectUnitToMillimeters)));
+                    worldOrigin.Coordinates.Clear();
+                    worldOrigin.Coordinates.AddRange(_exportOriginMm.Select(value => (IfcLengthMeasure)(value / projectUnitToMillimeters)));
                 }
                 // Case-insensitive cache of parent containers keyed by parent key. The empty key
                 // maps to the project itself.
