@@ -262,8 +262,8 @@ namespace DWGExporter
             var workArea = SystemParameters.WorkArea;
             // The maximum size is kept at least the minimum size, even on a work area smaller than
             // the window's minimum plus the 80-pixel margin.
-            MaxWidth = Math.Max(520, workArea.Width - 80);
-            MaxHeight = Math.Max(420, workArea.Height - 80);
+            MaxWidth = Math.Max(MinWidth, workArea.Width - 80);
+            MaxHeight = Math.Max(MinHeight, workArea.Height - 80);
 
             if (Width > MaxWidth) Width = MaxWidth;
             if (Height > MaxHeight) Height = MaxHeight;
