@@ -109,7 +109,7 @@ namespace DWGExporter
             _isExportProcessing = false;
             // A "Finishing" status leaves the bar full. Any other completion status resets it to
             // zero.
-            SetEmbeddedProgress(statusMessage, detailMessage, statusMessage.StartsWith("Finishing", StringComparison.OrdinalIgnoreCase) ? (double?)100 : (double?)0, 100);
+            SetEmbeddedProgress(statusMessage, detailMessage, statusMessage.StartsWith("Finishing", StringComparison.OrdinalIgnoreCase) ? 100 : 0, 100);
             RefreshList();
             TryCloseIfRequested();
         }
@@ -549,10 +549,10 @@ namespace DWGExporter
                     processedDescendants++;
 
                     var ownsGeometry = HasOwnedGeometry(item);
-                    // Both branches make the same call. FindFirstGeometry is asked for every item
-                    // so that items without geometry of their own, but with geometry found through
-                    // them, still count as geometry-bearing.
-                    var returnedGeometry = ownsGeometry ? item.FindFirstGeometry() : item.FindFirstGeometry();
+                    // FindFirstGeometry is asked for every item so that items without geometry of
+                    // their own, but with geometry found through them, still count as
+                    // geometry-bearing.
+                    var returnedGeometry = item.FindFirstGeometry();
                     if (ownsGeometry || returnedGeometry != null)
                     {
                         result.GeometryBearingDescendants++;

@@ -1394,21 +1394,16 @@ namespace DWGExporter
 
         private static double[] TransformPoint(double[] matrix, float x, float y, float z)
         {
-            var inputX = (double)x;
-            var inputY = (double)y;
-            var inputZ = (double)z;
-            var inputW = 1.0;
-
             var output = new double[4];
             for (var row = 0; row < 4; row++)
             {
                 // Column-major multiply with w = 1, so translation comes from elements 12..14. The
                 // w component is dropped, with no perspective divide.
                 output[row] =
-                    matrix[0 * 4 + row] * inputX +
-                    matrix[1 * 4 + row] * inputY +
-                    matrix[2 * 4 + row] * inputZ +
-                    matrix[3 * 4 + row] * inputW;
+                    matrix[0 * 4 + row] * x +
+                    matrix[1 * 4 + row] * y +
+                    matrix[2 * 4 + row] * z +
+                    matrix[3 * 4 + row];
             }
 
             return new[] { output[0], output[1], output[2] };
