@@ -834,17 +834,16 @@ namespace DWGExporter
             var unitToMm = _linearUnits.DocumentUnitToMillimeters > 0
                 ? _linearUnits.DocumentUnitToMillimeters
                 : 1.0;
-            // Despite the "Mm" names, these are in document units, because bounds are compared
-            // before scaling to millimetres. For example, in metres (1000 mm per unit) the range
-            // is 0.00025 to 0.005.
-            var minimumToleranceMm = 0.25 / unitToMm;
-            var maximumToleranceMm = 5.0 / unitToMm;
+            // These are in document units, because bounds are compared before scaling to
+            // millimetres. For example, in metres (1000 mm per unit) the range is 0.00025 to 0.005.
+            var minimumTolerance = 0.25 / unitToMm;
+            var maximumTolerance = 5.0 / unitToMm;
             var diagonal = Math.Max(candidateBounds.DiagonalLength, fragmentBounds.DiagonalLength);
             // The tolerance is 1% of the larger diagonal, clamped to the range 0.25–5 mm. For
             // example, a 200 mm diagonal gives 2 mm, and a 10 m diagonal is capped at 5 mm.
             return Math.Min(
-                Math.Max(diagonal * 0.01d, minimumToleranceMm),
-                maximumToleranceMm);
+                Math.Max(diagonal * 0.01d, minimumTolerance),
+                maximumTolerance);
         }
 
         private void LogRejectedAlternateInstance(
