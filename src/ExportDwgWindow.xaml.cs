@@ -691,7 +691,7 @@ namespace DWGExporter
             var visibleName = GetPreferredName(candidate.Item);
             // These are the preferred names of every geometry-bearing node under the candidate,
             // deduplicated without regard to case.
-            var propertyCategories = candidate.Item.DescendantsAndSelf
+            var partNames = candidate.Item.DescendantsAndSelf
                 .Where(mi => mi.FindFirstGeometry() != null || HasOwnedGeometry(mi))
                 .Select(GetPreferredName)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -728,7 +728,7 @@ namespace DWGExporter
                     candidate.RootContext.RootFullPath,
                     candidate.FullPath,
                     visibleName,
-                    propertyCategories,
+                    partNames,
                     null,
                     selectionKey,
                     logicalSelectionKey,

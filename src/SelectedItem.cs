@@ -18,7 +18,7 @@ namespace DWGExporter
             string rootFullPath,
             string fullPath,
             string displayName,
-            IReadOnlyList<string> propertyCategories,
+            IReadOnlyList<string> partNames,
             IReadOnlyDictionary<string, string> properties,
             string selectionKey,
             string logicalSelectionKey,
@@ -34,7 +34,7 @@ namespace DWGExporter
             RootFullPath = rootFullPath;
             FullPath = fullPath;
             DisplayName = displayName;
-            PropertyCategories = propertyCategories;
+            PartNames = partNames;
             Properties = properties;
             SelectionKey = selectionKey;
             LogicalSelectionKey = logicalSelectionKey;
@@ -51,7 +51,7 @@ namespace DWGExporter
         public string RootFullPath { get; }
         public string FullPath { get; }
         public string DisplayName { get; }
-        public IReadOnlyList<string> PropertyCategories { get; }
+        public IReadOnlyList<string> PartNames { get; }
         public IReadOnlyDictionary<string, string> Properties { get; }
         public string SelectionKey { get; }
         public string LogicalSelectionKey { get; }
